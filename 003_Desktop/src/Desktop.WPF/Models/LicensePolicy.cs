@@ -1,0 +1,1 @@
+namespace CalneFen.Desktop.Models;

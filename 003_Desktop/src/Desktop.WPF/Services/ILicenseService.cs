@@ -1,0 +1,8 @@
+using CalneFen.Desktop.Models;
+
+namespace CalneFen.Desktop.Services;
+
+public interface ILicenseService
+{
+    LicenseStatus GetCurrentStatus();
+}

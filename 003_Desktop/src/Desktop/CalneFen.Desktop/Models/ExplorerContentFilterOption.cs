@@ -1,0 +1,5 @@
+namespace CalneFen.Desktop.Models;
+
+public sealed record ExplorerContentFilterOption(
+    string Title,
+    ExplorerContentFilter Filter);

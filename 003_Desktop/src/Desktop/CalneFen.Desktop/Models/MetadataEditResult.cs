@@ -1,0 +1,3 @@
+namespace CalneFen.Desktop.Models;
+
+public sealed record MetadataEditResult(string? Tags, string? Notes);

@@ -1,0 +1,3 @@
+namespace CalneFen.Desktop.Models;
+
+public sealed record PdfEditPoint(double X, double Y);

@@ -1,0 +1,3 @@
+namespace CalneFen.Desktop.Models;
+
+public sealed record ScanSourceKindOption(string Title, ScanSourceKind Source);

@@ -1,0 +1,3 @@
+namespace CalneFen.Desktop.ViewModels;
+
+public sealed record NavigationItem(string Title, string Glyph, string? Badge = null);
