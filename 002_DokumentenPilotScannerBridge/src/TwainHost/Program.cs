@@ -39,8 +39,8 @@ internal static class Program
             var showUi = !args.Any(value => value.Equals("--no-ui", StringComparison.OrdinalIgnoreCase));
             var dpi = 300;
             var colorMode = "Color";
-            var duplex = "Auto";
-            var originalScale = false;
+            var sourceKind = "Auto";
+            var duplex = false;
 
             var result = TwainBridge.Acquire(
                 Path.GetFullPath(outputPath),
@@ -49,8 +49,8 @@ internal static class Program
                 showUi,
                 dpi,
                 colorMode,
-                duplex,
-                originalScale);
+                sourceKind: sourceKind,
+                duplex: duplex);
 
             WriteResult(resultFile, result);
             return result.Success || result.Cancelled ? 0 : 1;

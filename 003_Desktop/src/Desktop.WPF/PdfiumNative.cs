@@ -5,8 +5,8 @@ namespace CalneFen.Desktop.Services;
 internal static class PdfiumNative
 {
     private const string DllName = "pdfium";
-    internal const int PageObjectText = 1;
-    internal const int PageObjectForm = 5;
+    internal const int FpdfPageObjText = 1;
+    internal const int FpdfPageObjForm = 5;
     internal const uint SaveNoIncremental = 2;
 
     [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]

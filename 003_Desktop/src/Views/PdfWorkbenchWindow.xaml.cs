@@ -2281,4 +2281,3 @@ public partial class PdfWorkbenchWindow : Window
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }
 
-public sealed record PdfColorOption(string Title, string Hex);

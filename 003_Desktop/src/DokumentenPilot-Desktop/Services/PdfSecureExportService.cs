@@ -1,6 +1,7 @@
 using CalneFen.Desktop.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfDocumentOptions = CalneFen.Desktop.Models.PdfDocumentOptions;
 
 namespace CalneFen.Desktop.Services;
 

@@ -1,15 +1,5 @@
 namespace CalneFen.Desktop.Models;
 
-/// <summary>
-/// Dateiansicht des Dokumentbereichs.
-/// </summary>
-public enum DocumentListMode
-{
-    Icons,
-    Rows,
-    Details
-}
-
 public sealed record DocumentListModeOption(
     string Title,
     DocumentListMode Mode,

@@ -1,59 +1,5 @@
 namespace CalneFen.Desktop.Models;
 
-public enum ScannerLaunchMode
-{
-    InternalWia,
-    InternalPipeline,
-    VendorSoftware
-}
-
-public enum ScanOutputFormat
-{
-    Pdf,
-    Jpeg,
-    Png,
-    Tiff
-}
-
-public enum ScanDriverKind
-{
-    Wia,
-    Twain,
-    Escl
-}
-
-public enum ScanInterfacePreference
-{
-    Automatic,
-    Wia,
-    Twain,
-    Escl
-}
-
-public enum ScanSaveLocationMode
-{
-    FixedFolder,
-    CurrentWorkspace,
-    CurrentFolder
-}
-
-public enum ScanPageSizeKind
-{
-    A4,
-    A3,
-    Letter,
-    Legal,
-    Original
-}
-
-public enum ScanCounterResetMode
-{
-    Never,
-    Daily,
-    Monthly,
-    Yearly
-}
-
 public sealed record ScannerLaunchModeOption(
     string Title,
     ScannerLaunchMode Mode,

@@ -1,6 +1,7 @@
 using CalneFen.Desktop.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfDocumentOptions = CalneFen.Desktop.Models.PdfDocumentOptions;
 using System.IO;
 
 namespace CalneFen.Desktop.Services;
