@@ -70,3 +70,17 @@ internal static class TestPdf
         return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }
+
+/// <summary>Tests that touch the program's data folder run one after another.</summary>
+[CollectionDefinition("AppData", DisableParallelization = true)]
+public sealed class AppDataCollection;
+
+internal static class TestAppPaths
+{
+    // AppPaths takes its folders from the user's profile: point the profile at the test's folder.
+    public static CalneFen.Desktop.Services.AppPaths Create(TempFolder folder)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.Path);
+        return new CalneFen.Desktop.Services.AppPaths();
+    }
+}

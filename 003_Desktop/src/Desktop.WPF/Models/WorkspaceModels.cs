@@ -6,6 +6,7 @@ public enum CommanderButtonDisplayMode
     TextOnly,
     ShortText,
     IconOnly,
+    IconAboveText,
 }
 
 public enum DocumentViewMode
