@@ -57,7 +57,7 @@ public partial class TrashWindow : Window
             StatusText.Text = "Wiederhergestellt: " + result;
             await ReloadAsync();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             MessageBox.Show(this, ex.Message, "Nicht wiederhergestellt", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
@@ -88,7 +88,7 @@ public partial class TrashWindow : Window
             HasChanges = true;
             await ReloadAsync();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             MessageBox.Show(this, ex.Message, "Nicht gelöscht", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
