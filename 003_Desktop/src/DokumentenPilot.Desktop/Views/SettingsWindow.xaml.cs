@@ -630,8 +630,8 @@ public partial class SettingsWindow : Window
                 _scanService,
                 _scanPipelineService,
                 outputFolder,
-                createVirtualFile: false,
-                openInPreview: false)
+                camera: false,
+                persistSettings: false)
             { Owner = this, Title = "FL Scan – Testscan" };
 
             if (window.ShowDialog() == true && window.OutputPaths.Count > 0)

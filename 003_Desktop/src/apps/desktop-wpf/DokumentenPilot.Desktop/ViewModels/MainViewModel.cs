@@ -561,7 +561,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ? SecondaryPane.CurrentFolderPath
                 : CurrentTargetDirectory;
 
-            if (_settings.Scanner.SaveLocationMode == ScanSaveLocationMode.ActiveFolder && !string.IsNullOrWhiteSpace(active))
+            if (_settings.Scanner.SaveLocationMode == ScanSaveLocationMode.ActivePane && !string.IsNullOrWhiteSpace(active))
             {
                 return Path.GetFullPath(active);
             }
@@ -600,7 +600,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // Folder / Import follows the active explorer pane. Quick-scan folders
         // are only a fallback when no visible folder is active.
-        if (_settings.Scanner.SaveLocationMode == ScanSaveLocationMode.ActiveFolder)
+        if (_settings.Scanner.SaveLocationMode == ScanSaveLocationMode.ActivePane)
         {
             var active = ResolveActiveFileTargetDirectory();
             if (!string.IsNullOrWhiteSpace(active))
