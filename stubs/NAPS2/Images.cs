@@ -98,13 +98,6 @@ namespace NAPS2.Images
 
     internal static class ImageWriters
     {
-        private static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(index =>
-        {
-            var value = (uint)index;
-            for (var bit = 0; bit < 8; bit++) value = (value & 1) != 0 ? 0xEDB88320 ^ (value >> 1) : value >> 1;
-            return value;
-        }).ToArray();
-
         public static void WritePng(ProcessedImage image, Stream stream)
         {
             var bilevel = image.BitDepth == BitDepth.BlackAndWhite;
@@ -282,12 +275,9 @@ namespace NAPS2.Images
             Span<byte> number = stackalloc byte[4];
             BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
             stream.Write(number);
-            var typeBytes = System.Text.Encoding.ASCII.GetBytes(type);
-            stream.Write(typeBytes);
-            stream.Write(data);
-            var crc = 0xFFFFFFFFu;
-            foreach (var value in typeBytes.Concat(data)) crc = CrcTable[(crc ^ value) & 0xFF] ^ (crc >> 8);
-            BinaryPrimitives.WriteUInt32BigEndian(number, crc ^ 0xFFFFFFFFu);
+            var chunk = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            stream.Write(chunk);
+            BinaryPrimitives.WriteUInt32BigEndian(number, System.IO.Hashing.Crc32.HashToUInt32(chunk));
             stream.Write(number);
         }
 

@@ -84,3 +84,20 @@ internal static class TestAppPaths
         return new CalneFen.Desktop.Services.AppPaths();
     }
 }
+
+/// <summary>PDFsharp finds no fonts on Linux: every family is drawn with DejaVu Sans here.</summary>
+internal sealed class TestFontResolver : PdfSharp.Fonts.IFontResolver
+{
+    private const string Folder = "/usr/share/fonts/truetype/dejavu/";
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Register()
+    {
+        if (!OperatingSystem.IsWindows()) PdfSharp.Fonts.GlobalFontSettings.FontResolver = new TestFontResolver();
+    }
+
+    public PdfSharp.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
+        => new(isBold ? "DejaVuSans-Bold" : "DejaVuSans");
+
+    public byte[] GetFont(string faceName) => System.IO.File.ReadAllBytes(Folder + faceName + ".ttf");
+}

@@ -12,6 +12,7 @@ public enum OfficeDocumentType
     Letter,
     Invoice,
     Reminder,
+    Offer,
 }
 
 public enum PdfPageEditKind

@@ -106,6 +106,34 @@ internal static class PdfiumNative
     [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
     internal static extern int FPDF_SaveAsCopy(nint document, ref FileWrite fileWrite, uint flags);
 
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern int FPDF_GetPageSizeByIndexF(nint document, int pageIndex, out FsSizeF size);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern nint FPDFBitmap_CreateEx(int width, int height, int format, nint firstScan, int stride);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern int FPDFBitmap_FillRect(nint bitmap, int left, int top, int width, int height, uint color);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern nint FPDFBitmap_GetBuffer(nint bitmap);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern int FPDFBitmap_GetStride(nint bitmap);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern void FPDFBitmap_Destroy(nint bitmap);
+
+    [DllImport(DllName, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+    internal static extern void FPDF_RenderPageBitmap(nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FsSizeF
+    {
+        public float Width;
+        public float Height;
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     internal struct FsMatrix
     {

@@ -17,7 +17,7 @@ namespace CalneFen.Desktop.Services;
 /// </summary>
 public sealed class PdfDirectEditService
 {
-    private static readonly object NativeGate = new();
+    internal static readonly object NativeGate = new();
     private static readonly object InitGate = new();
     private static bool _initialized;
 
@@ -783,7 +783,7 @@ public sealed class PdfDirectEditService
         }
     }
 
-    private static void EnsureInitialized()
+    internal static void EnsureInitialized()
     {
         if (_initialized)
         {
