@@ -37,6 +37,17 @@ public partial class MobileShareWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (!FirewallPermissionService.HasPrivateLanPermission()
+            && MessageBox.Show(this, "Damit das Handy die Dateien laden kann, benötigt DokumentenPilot eine eingehende Freigabe im privaten Windows-Netzwerk.\n\nFreigabe jetzt anfordern?",
+                "Handy-Freigabe", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
+        {
+            try { FirewallPermissionService.RequestPrivateLanPermission(); }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                MessageBox.Show(this, ex.Message, "Handy-Freigabe", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+        }
+
         try
         {
             _service = new MobileFileShareService(_documents);
