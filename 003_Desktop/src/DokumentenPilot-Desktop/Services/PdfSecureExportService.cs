@@ -31,7 +31,7 @@ public sealed class PdfSecureExportService
                 var selection = pages[index];
                 progress?.Report($"Sicherer Export: Seite {index + 1} von {pages.Count} …");
                 var imagePath = Path.Combine(tempDirectory, $"page-{index + 1:0000}.png");
-                await _previewService.RenderPdfPageToPngAsync(selection.SourcePath, selection.ZeroBasedPageIndex, imagePath, 2600, cancellationToken);
+                await _previewService.RenderPdfPageToPngAsync(selection.SourcePath, selection.ZeroBasedPageIndex, imagePath, 2600, cancellationToken, selection.Edits?.Where(edit => edit.Kind == PdfPageEditKind.Redaction).ToArray());
                 using var image = XImage.FromFile(imagePath);
                 var page = output.AddPage();
                 page.Width = XUnit.FromPoint(image.PointWidth);
