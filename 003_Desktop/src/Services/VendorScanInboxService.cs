@@ -19,8 +19,6 @@ public sealed class VendorScanInboxService : IDisposable
     public event EventHandler<string>? FileReady;
     public event EventHandler<string>? WatchFailed;
 
-    public string? WatchedFolder { get; private set; }
-
     public void Watch(string folder)
     {
         lock (_sync)
@@ -38,7 +36,6 @@ public sealed class VendorScanInboxService : IDisposable
                 watcher.Error += (_, e) => WatchFailed?.Invoke(this, "Der Scan-Ordner wird nicht mehr überwacht: " + e.GetException().Message);
                 watcher.EnableRaisingEvents = true;
                 _watcher = watcher;
-                WatchedFolder = Path.GetFullPath(folder);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or PlatformNotSupportedException)
             {
@@ -61,7 +58,6 @@ public sealed class VendorScanInboxService : IDisposable
         _cancellation = new CancellationTokenSource();
         _watcher?.Dispose();
         _watcher = null;
-        WatchedFolder = null;
     }
 
     private void Track(string path)

@@ -74,7 +74,7 @@ public sealed partial class MainViewModel
         {
             await action();
             StatusText = successText;
-            await LoadDocumentsAsync(selectFirst: false);
+            await LoadDocumentsAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

@@ -57,13 +57,13 @@ public sealed partial class MainViewModel
     private bool CanCopySecondaryToPrimary() =>
         CanMutate() && SecondaryPane.SelectedDocuments.Count > 0 && !string.IsNullOrWhiteSpace(CurrentTargetDirectory);
 
-    private async Task TransferBetweenPanesAsync(bool fromPrimary, bool move)
+    private async Task TransferBetweenPanesAsync(bool copyToSecondary, bool move)
     {
         if (!EnsureActiveLicense())
             return;
 
-        var documents = fromPrimary ? GetOperationSelection() : SecondaryPane.SelectedDocuments;
-        var targetDirectory = fromPrimary ? SecondaryPane.CurrentFolderPath : CurrentTargetDirectory;
+        var documents = copyToSecondary ? GetOperationSelection() : SecondaryPane.SelectedDocuments;
+        var targetDirectory = copyToSecondary ? SecondaryPane.CurrentFolderPath : CurrentTargetDirectory;
         if (documents.Count == 0 || string.IsNullOrWhiteSpace(targetDirectory))
             return;
 
@@ -94,10 +94,10 @@ public sealed partial class MainViewModel
 
             SetSelectedDocuments(Array.Empty<DocumentItem>());
             SecondaryPane.SetSelectedDocuments(Array.Empty<DocumentItem>());
-            if (ViewMode == DocumentViewMode.Folders)
-                await LoadCurrentFolderContentsAsync(CurrentFolderPath, selectFirst: false);
+            if (ViewMode == DocumentViewMode.Folder)
+                await LoadCurrentFolderContentsAsync(CurrentFolderPath);
             else
-                await LoadDocumentsAsync(selectFirst: false);
+                await LoadDocumentsAsync();
             await SecondaryPane.RefreshAsync();
             if (documents.Any(static document => document.IsDirectory))
                 RefreshFolderTreeRoot();
@@ -108,8 +108,8 @@ public sealed partial class MainViewModel
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             System.Windows.MessageBox.Show(ex.Message, "Übertragung nicht vollständig", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-            if (ViewMode == DocumentViewMode.Folders)
-                await LoadCurrentFolderContentsAsync(CurrentFolderPath, selectFirst: false);
+            if (ViewMode == DocumentViewMode.Folder)
+                await LoadCurrentFolderContentsAsync(CurrentFolderPath);
             await SecondaryPane.RefreshAsync();
         }
         finally
@@ -120,8 +120,8 @@ public sealed partial class MainViewModel
 
     private async Task RefreshAfterSecondaryPaneChangeAsync()
     {
-        if (ViewMode == DocumentViewMode.Folders && !string.IsNullOrWhiteSpace(CurrentFolderPath))
-            await LoadCurrentFolderContentsAsync(CurrentFolderPath, selectFirst: false);
+        if (ViewMode == DocumentViewMode.Folder && !string.IsNullOrWhiteSpace(CurrentFolderPath))
+            await LoadCurrentFolderContentsAsync(CurrentFolderPath);
     }
     private bool CanMutate() => !IsBusy && License.IsActive;
 

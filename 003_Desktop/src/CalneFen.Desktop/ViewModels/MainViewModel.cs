@@ -73,7 +73,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             RefreshFolderTreeRoot();
             if (_viewMode == DocumentViewMode.Folder && Directory.Exists(CurrentFolderPath))
             {
-                await LoadCurrentFolderContentsAsync(CurrentFolderPath, recordNavigation: false);
+                await LoadCurrentFolderContentsAsync(CurrentFolderPath, updateHistory: false);
             }
             else
             {
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             await EnsureSecondaryPaneAsync(preserveLocation: false);
         }
-        await LoadCurrentFolderContentsAsync(fullPath, recordNavigation: false, selectSearchScope: true);
+        await LoadDocumentsAsync();
     }
 
     public async Task ApplyWorkspacesAsync(
@@ -186,7 +186,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _settingsService.Save(_settings);
             WorkspacesView.Refresh();
             RefreshExplorerRoots();
-            await LoadCurrentFolderContentsAsync(CurrentFolderPath, recordNavigation: false);
+            await LoadCurrentFolderContentsAsync(CurrentFolderPath, updateHistory: false);
             return;
         }
 
@@ -309,7 +309,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             if (_viewMode == DocumentViewMode.Folder)
             {
-                await LoadCurrentFolderContentsAsync(CurrentFolderPath, recordNavigation: false);
+                await LoadCurrentFolderContentsAsync(CurrentFolderPath, updateHistory: false);
             }
             else
             {
@@ -603,6 +603,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Workspaces.Add(workspace.Clone());
         }
 
+        ActiveWorkspace = Workspaces.FirstOrDefault(workspace => workspace.Id == _settings.ActiveWorkspaceId)
+            ?? Workspaces.FirstOrDefault(workspace => PathsEqual(workspace.Path, fallbackPath))
+            ?? CreateRuntimeWorkspace(fallbackPath);
         PersistWorkspaces();
     }
 
@@ -678,7 +681,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             primary = Path.GetFullPath(primary);
             if (!PathsEqual(CurrentFolderPath, primary))
             {
-                await LoadCurrentFolderContentsAsync(primary, recordNavigation: false, selectSearchScope: true);
+                await LoadCurrentFolderContentsAsync(primary, updateHistory: false, showStatus: true);
             }
         }
 
@@ -692,7 +695,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             secondary = Path.GetFullPath(secondary);
             string root = Path.GetPathRoot(secondary) ?? secondary;
-            await SecondaryPane.SetRootAsync(root, secondary, preserveLocation: false);
+            await SecondaryPane.SetRootAsync(root, secondary);
         }
         else
         {
@@ -766,6 +769,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public Task NavigateToFolderAsync(string folderPath)
     {
-        return LoadCurrentFolderContentsAsync(folderPath, recordNavigation: true, selectSearchScope: true);
+        return LoadCurrentFolderContentsAsync(folderPath, updateHistory: true, showStatus: true);
     }
 }

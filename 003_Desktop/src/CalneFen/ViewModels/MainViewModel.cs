@@ -582,7 +582,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     // Anwendungs-Zwischenablagen-Signatur "Preferred DropEffect"=MOVE (Wert 2).
-    private static bool ClipboardIndicatesMove()
+    internal static bool ClipboardIndicatesMove()
     {
         var dataObject = Clipboard.GetDataObject();
         if (dataObject is null || !dataObject.GetDataPresent("Preferred DropEffect")) return false;

@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
-using CalneFen.Desktop.Helpers;
 using CalneFen.Desktop.Models;
 using CalneFen.Desktop.Services;
 
@@ -50,7 +49,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private IReadOnlyList<DocumentItem> _globalDocuments = [];
     private string _globalDocumentsRoot = string.Empty;
     private string _searchText = string.Empty;
-    private DocumentViewMode _viewMode = DocumentViewMode.Search;
+    private DocumentViewMode _viewMode = DocumentViewMode.All;
     private string _statusText = "Bereit";
     private bool _isBusy;
     private bool _isLoadingDocuments;
@@ -143,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             new("Zuletzt gescannt", "\uE8FE", null)
         };
 
-        RefreshCommand = new AsyncRelayCommand(() => LoadDocumentsAsync(forceRescan: false), () => !IsBusy);
+        RefreshCommand = new AsyncRelayCommand(() => LoadDocumentsAsync(false), () => !IsBusy);
         CancelDirectoryLoadCommand = new RelayCommand(CancelDirectoryLoad, () => IsLoadingDocuments);
         PickLibraryCommand = new AsyncRelayCommand(PickLibraryAsync, () => !IsBusy);
         ImportCommand = new AsyncRelayCommand(ImportPickedDocumentsAsync, CanMutate);

@@ -309,9 +309,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var library = _libraryService.EnsureLibrary(_settings.LibraryPath);
         NormalizeWorkspaces(library);
-        ActiveWorkspace = Workspaces.FirstOrDefault(workspace => workspace.Id == _settings.ActiveWorkspaceId)
-            ?? Workspaces.FirstOrDefault()
-            ?? CreateRuntimeWorkspace(library);
         CurrentLibraryPath = Path.GetFullPath(ActiveWorkspace.Path);
         _settings.LibraryPath = CurrentLibraryPath;
         _settings.ActiveWorkspaceId = Workspaces.Any(workspace => workspace.Id == ActiveWorkspace.Id)
@@ -321,7 +318,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         RefreshExplorerRoots();
         _settingsService.Save(_settings);
 
-        var primaryLoad = LoadDocumentsAsync(forceRefresh: true);
+        try
+        {
+            await _indexService.InitializeAsync(CancellationToken.None);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            StatusText = "Lokaler Index ist nicht verfügbar · Ordneransicht bleibt nutzbar";
+        }
+
+        var primaryLoad = LoadDocumentsAsync(true);
         var secondaryLoad = _settings.Layout.ShowSecondaryPane ? EnsureSecondaryPaneAsync(startupFast: true) : Task.CompletedTask;
         await Task.WhenAll(primaryLoad, secondaryLoad);
 
@@ -337,7 +343,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Keep startup work untouched long enough for the explorer and thumbnails
             // to materialize before file-system watchers/indexing do any enumeration.
             await Task.Delay(TimeSpan.FromSeconds(20)).ConfigureAwait(false);
-            _indexService.InitializeAsync(CancellationToken.None);
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 try
@@ -345,7 +350,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     EnsureStandardScanFolderConfigured();
                     await DetectImagingDevicesAsync();
                     if (_settings.Scanner.AutoDetectVendorSoftware)
-                        await DetectScannerSoftwareAsync(showMessageIfMissing: false);
+                        await DetectScannerSoftwareAsync(false);
                     RefreshScannerAvailabilityState();
                 }
                 catch { }
@@ -400,10 +405,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
 
-    public async Task EnsureSecondaryPaneAsync(bool startupFast = false)
+    public async Task EnsureSecondaryPaneAsync(bool startupFast = false, bool preserveLocation = true)
     {
         if (string.IsNullOrWhiteSpace(CurrentLibraryPath)) return;
-        if (!startupFast && !string.IsNullOrWhiteSpace(SecondaryPane.CurrentFolderPath) && Directory.Exists(SecondaryPane.CurrentFolderPath))
+        if (!startupFast && preserveLocation && !string.IsNullOrWhiteSpace(SecondaryPane.CurrentFolderPath) && Directory.Exists(SecondaryPane.CurrentFolderPath))
             return;
 
         // The bottom pane is deliberately not placed at the drive root; it starts in
@@ -450,7 +455,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         await ApplyWorkspacesAsync(workspaces, _settings.ActiveWorkspaceId);
         var imagingDeviceDetection = DetectImagingDevicesAsync();
         if (_settings.Scanner.AutoDetectVendorSoftware)
-            await DetectScannerSoftwareAsync(showMessageIfMissing: false);
+            await DetectScannerSoftwareAsync(false);
         else
             UpdateScannerSoftwareStatusForCurrentSettings();
         await imagingDeviceDetection;
@@ -481,13 +486,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             foreach (var directory in directories)
                 copiedDirectories.Add((await _operationsService.CopyDirectoryToFolderAsync(directory, ResolveActiveFileTargetDirectory(), CancellationToken.None)));
             RefreshFolderTreeRoot();
-            await LoadDocumentsAsync(forceRefresh: false);
+            await LoadDocumentsAsync(false);
             StatusText = $"{importedFiles.Count:N0} Datei(en) und {copiedDirectories.Count:N0} Ordner importiert";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             MessageBox.Show("Mindestens ein Element konnte nicht importiert werden.\n\n" + ex.Message, "Import nicht vollständig", MessageBoxButton.OK, MessageBoxImage.Warning);
-            await LoadDocumentsAsync(forceRefresh: false);
+            await LoadDocumentsAsync(false);
         }
         finally { IsBusy = false; }
     }

@@ -402,8 +402,8 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
             var result = await _libraryService.GetFolderContentsAsync(
                 filesystemRoot,
                 target,
-                includeUnindexedHints: true,
-                showAllSupportedFiles: _settings.ShowAllFileTypes,
+                includeFiles: true,
+                showAllFileTypes: _settings.ShowAllFileTypes,
                 maximumItems: startupFast ? 1500 : 100_000,
                 maximumDuration: startupFast ? TimeSpan.FromSeconds(1) : TimeSpan.FromSeconds(60),
                 cancellationToken);
@@ -448,8 +448,8 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
             var result = await _libraryService.GetFolderContentsAsync(
                 filesystemRoot,
                 target,
-                includeUnindexedHints: true,
-                showAllSupportedFiles: _settings.ShowAllFileTypes,
+                includeFiles: true,
+                showAllFileTypes: _settings.ShowAllFileTypes,
                 maximumItems: 100_000,
                 maximumDuration: TimeSpan.FromSeconds(30),
                 cancellationToken);
@@ -619,6 +619,7 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
             return;
 
         string[] paths;
+        var clipboardMove = false;
         try
         {
             paths = Clipboard.ContainsFileDropList()
@@ -628,6 +629,7 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray()
                 : Array.Empty<string>();
+            clipboardMove = MainViewModel.ClipboardIndicatesMove();
         }
         catch (System.Runtime.InteropServices.ExternalException exc)
         {
@@ -638,9 +640,9 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
         if (paths.Length == 0)
             return;
 
-        var move = _clipboardIsCut &&
+        var move = clipboardMove || (_clipboardIsCut &&
                    paths.Length == _clipboardPaths.Length &&
-                   paths.All(path => _clipboardPaths.Contains(path, StringComparer.OrdinalIgnoreCase));
+                   paths.All(path => _clipboardPaths.Contains(path, StringComparer.OrdinalIgnoreCase)));
 
         IsBusy = true;
         try
@@ -711,7 +713,7 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
         try
         {
             foreach (var item in selected)
-                await _trashService.MoveToTrashAsync(item, RootPath);
+                await _trashService.MoveToTrashAsync(item, _settings.LibraryPath ?? RootPath, CancellationToken.None);
 
             SetSelectedDocuments(Array.Empty<DocumentItem>());
             await RefreshAsync();

@@ -8,6 +8,7 @@ namespace CalneFen.Desktop.ViewModels;
 /// </summary>
 public sealed class FolderTreeNode : ObservableObject
 {
+    private string _name;
     private bool _isLoading;
     private bool _isSelected;
 
@@ -18,13 +19,18 @@ public sealed class FolderTreeNode : ObservableObject
 
     public FolderTreeNode(string name, string fullPath, bool isPlaceholder, bool showExpander)
     {
-        Name = name;
+        _name = name;
         FullPath = fullPath;
         IsPlaceholder = isPlaceholder;
         if (showExpander) Children.Add(new FolderTreeNode("Wird geladen …", string.Empty, true, false));
     }
 
-    public string Name { get; }
+    public string Name
+    {
+        get => _name;
+        set => SetProperty(ref _name, value);
+    }
+
     public string FullPath { get; }
     public bool IsPlaceholder { get; }
     public bool ChildrenLoaded { get; private set; }

@@ -29,9 +29,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 filesystemRoot,
                 node.FullPath,
                 includeFiles: false,
-                includeAllFileTypes: _settings.ShowAllFileTypes,
+                showAllFileTypes: _settings.ShowAllFileTypes,
                 maximumItems: 400,
-                timeLimit: TimeSpan.FromSeconds(3),
+                maximumDuration: TimeSpan.FromSeconds(3),
                 cancellationToken: cancellation.Token);
 
             var completed = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(4)));
@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task LoadCurrentFolderContentsAsync(string folderPath, bool updateHistory, bool showStatus, bool startupFast = false)
+    private async Task LoadCurrentFolderContentsAsync(string folderPath, bool updateHistory = false, bool showStatus = false, bool startupFast = false)
     {
         string fullPath;
         try
@@ -134,9 +134,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 filesystemRoot,
                 fullPath,
                 includeFiles: true,
-                includeAllFileTypes: _settings.ShowAllFileTypes,
+                showAllFileTypes: _settings.ShowAllFileTypes,
                 maximumItems: maximumItems,
-                timeLimit: navigationTimeout,
+                maximumDuration: navigationTimeout,
                 cancellationToken: navigationCancellation.Token);
 
             var cancelTask = Task.Delay(Timeout.InfiniteTimeSpan, navigationCancellation.Token);
@@ -169,6 +169,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 .Select(item => item.FullPath)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             ReplaceVisibleDocuments(result.Items);
+            StartBackgroundIndex(result.Items);
 
             if (startupFast && (result.ItemLimitReached || result.TimeLimitReached))
             {
@@ -219,9 +220,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 filesystemRoot,
                 fullPath,
                 includeFiles: true,
-                includeAllFileTypes: _settings.ShowAllFileTypes,
+                showAllFileTypes: _settings.ShowAllFileTypes,
                 maximumItems: Math.Clamp(ActiveWorkspace?.MaximumItems ?? 100000, 250, 100000),
-                timeLimit: TimeSpan.FromSeconds(30),
+                maximumDuration: TimeSpan.FromSeconds(30),
                 cancellationToken: CancellationToken.None);
 
             if (generation != _folderNavigationGeneration || !PathsEqual(CurrentFolderPath, fullPath))
@@ -234,6 +235,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 .Select(item => item.FullPath)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             ReplaceVisibleDocuments(result.Items);
+            StartBackgroundIndex(result.Items);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
@@ -736,7 +738,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             var importTarget = ResolveActiveFileTargetDirectory();
-            var imported = await _libraryService.ImportAsync(files, importTarget);
+            var imported = await _libraryService.ImportAsync(files, importTarget, CancellationToken.None);
             StatusText = imported.Count == 1 ? "1 Dokument importiert" : $"{imported.Count} Dokumente importiert";
             await LoadDocumentsAsync();
         }
