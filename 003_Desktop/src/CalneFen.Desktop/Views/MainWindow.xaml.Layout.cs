@@ -61,12 +61,12 @@ public partial class MainWindow
 
     private void ViewModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(MainWindowViewModel.IsScannerAvailable) or nameof(MainWindowViewModel.IsScannerUnavailable) or nameof(MainWindowViewModel.IsWiaScannerAvailable) or nameof(MainWindowViewModel.IsCameraAvailable) or nameof(MainWindowViewModel.IsCameraUnavailable))
+        if (e.PropertyName is nameof(MainViewModel.IsScannerAvailable) or nameof(MainViewModel.IsScannerUnavailable) or nameof(MainViewModel.IsWiaScannerAvailable) or nameof(MainViewModel.IsCameraAvailable) or nameof(MainViewModel.IsCameraUnavailable))
         {
             ApplyScannerAvailabilityVisibility();
         }
 
-        if (e.PropertyName is nameof(MainWindowViewModel.CurrentFolderPath) or nameof(MainWindowViewModel.CurrentFolderDisplayPath))
+        if (e.PropertyName is nameof(MainViewModel.CurrentFolderPath) or nameof(MainViewModel.CurrentFolderDisplayPath))
         {
             Dispatcher.BeginInvoke(new Action(UpdateResponsiveAddressDisplay), DispatcherPriority.Background);
         }

@@ -139,7 +139,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Navigation = new ObservableCollection<NavigationItem>
         {
             new("Zuletzt geöffnet", "\uE81C", null),
-            new("Zuletzt gescannt", "\uE8FE", null)
+            new("Zuletzt gescannt", "\uE8FE", null),
+            new("Papierkorb", "\uE74D", null)
         };
 
         RefreshCommand = new AsyncRelayCommand(() => LoadDocumentsAsync(false), () => !IsBusy);

@@ -32,7 +32,6 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 using Matrix = System.Windows.Media.Matrix;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using NavigationDirection = CalneFen.Desktop.Models.NavigationDirection;
 using Orientation = System.Windows.Controls.Orientation;
 using Point = System.Windows.Point;
 using RichTextBox = System.Windows.Controls.RichTextBox;
@@ -210,7 +209,6 @@ public partial class MainWindow : Window
         }
 
         _secondaryTypeSearchTimer.Stop();
-        _licenseRefreshTimer.Stop();
         _secondaryTypeSearchTimer.Start();
         e.Handled = SelectByTypedPrefix(SecondaryDocumentList, _secondaryTypeSearchText);
 
@@ -237,7 +235,6 @@ public partial class MainWindow : Window
         {
             _secondaryTypeSearchText = _secondaryTypeSearchText[..^1];
             _secondaryTypeSearchTimer.Stop();
-            _licenseRefreshTimer.Stop();
             _secondaryTypeSearchTimer.Start();
 
             if (_secondaryTypeSearchText.Length > 0)
@@ -281,7 +278,6 @@ public partial class MainWindow : Window
     private void ClearSecondaryTypeSearch()
     {
         _secondaryTypeSearchTimer.Stop();
-        _licenseRefreshTimer.Stop();
         _secondaryTypeSearchText = string.Empty;
     }
 

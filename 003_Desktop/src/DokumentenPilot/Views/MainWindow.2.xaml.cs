@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             CancelPendingFileDrag();
             return;
         }
-        if (TryHandleFileListDoubleClick(DocumentList, e)) return;
+        if (TryHandleFileListDoubleClick(DocumentList, e, false)) return;
         TryBeginMousePan(DocumentList, e);
         HandleFileListMouseDown(DocumentList, PrimarySelectionMarquee, e);
     }
