@@ -21,29 +21,11 @@ public partial class MainWindow
 
         _ = _usageTelemetryService.ApplySettingsAsync();
         await _viewModel.InitializeAsync();
-        UpdateResponsiveAddressDisplay();
-        _licenseRefreshTimer.Tick += async (_, _) => await RefreshLicenseAsync();
+        // The view model checks online once a day; the timer re-reads the local state (trial days, lease).
+        _licenseRefreshTimer.Tick += (_, _) => _viewModel.RefreshLicense();
         _licenseRefreshTimer.Start();
         _updateCheckTimer.Start();
         await CheckForUpdatesIfDueAsync();
-    }
-
-    private async Task RefreshLicenseAsync()
-    {
-        if (!_licenseService.IsAutomaticOnlineCheckDue(TimeSpan.FromHours(24)))
-        {
-            _viewModel.RefreshLicense();
-            return;
-        }
-
-        try
-        {
-            await _viewModel.RefreshOnlineLicenseAsync();
-        }
-        catch (OperationCanceledException)
-        {
-            _viewModel.RefreshLicense();
-        }
     }
 
     private void OnClosed(object? sender, EventArgs e)
