@@ -294,12 +294,12 @@ public partial class MainWindow : Window
 
     private void AddressBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        if (sender is not TextBox box || box.Tag is not string registeredName)
+        if (sender is not TextBox box)
         {
             return;
         }
 
-        UpdateAddressDisplay(box, registeredName);
+        UpdateAddressDisplay(box, ReferenceEquals(box, SecondaryAddressBox) ? _viewModel.SecondaryPane.CurrentFolderPath : _viewModel.CurrentFolderPath);
     }
 
     private static string ResolveAddressText(TextBox box)

@@ -130,6 +130,12 @@ namespace CalneFen.Desktop.Views
                 FinishMarqueeSelection();
             }
 
+            if (e.ChangedButton == MouseButton.Left && Keyboard.Modifiers == ModifierKeys.None &&
+                ReferenceEquals(_pendingDragList, list) && _pendingDragItem is not null && list.SelectedItems.Count > 1)
+            {
+                list.SelectedItem = _pendingDragItem;
+            }
+
             _pendingDragList = null;
             _pendingDragItem = null;
         }
@@ -252,6 +258,7 @@ namespace CalneFen.Desktop.Views
 
         private async Task DropIntoFilePaneAsync(ListBox list, DragEventArgs e, string? fallbackFolder, bool secondary)
         {
+            e.Handled = true;
             var paths = GetDropPaths(e.Data);
             if (paths.Length == 0)
             {
@@ -267,7 +274,6 @@ namespace CalneFen.Desktop.Views
 
             _viewModel.SetActiveFilePane(secondary);
             await _viewModel.TransferPathsToFolderAsync(paths, target!, effect == DragDropEffects.Move);
-            e.Handled = true;
         }
 
         private static string? ResolveDropFolder(ListBox list, DependencyObject? source, string? fallback)
@@ -357,6 +363,7 @@ namespace CalneFen.Desktop.Views
 
         private async Task DropIntoSidebarTargetAsync(string? target, DragEventArgs e)
         {
+            e.Handled = true;
             if (string.IsNullOrWhiteSpace(target) || !Directory.Exists(target))
             {
                 return;
@@ -375,7 +382,6 @@ namespace CalneFen.Desktop.Views
             }
 
             await _viewModel.TransferPathsToFolderAsync(paths, target, effect == DragDropEffects.Move);
-            e.Handled = true;
         }
 
         private static string? ResolveSidebarTarget(object sender, DependencyObject? source)
