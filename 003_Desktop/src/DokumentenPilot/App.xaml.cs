@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Threading;
 using System.Threading;
 using CalneFen.Desktop.Services;
@@ -22,6 +24,9 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Bindings parse and format numbers and dates in the user's culture ("45,50"), not en-US.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         _paths = new AppPaths();
         if (!AcquireSingleInstance())
