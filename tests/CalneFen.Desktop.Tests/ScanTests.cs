@@ -91,10 +91,30 @@ public sealed class ScanTests
         settings.FileNameCounterPeriodKey = string.Empty;
         settings.NextFileNameCounter = 41;
         Assert.Equal("Beleg 20240601 041", ScanFileNamingService.CreateSuggestedBaseName(settings, "x.pdf", may.AddDays(1)));
+        settings.CounterResetMode = ScanCounterResetMode.Daily;
+        settings.NextFileNameCounter = 7;
+        Assert.Equal("Beleg 20240601 007", ScanFileNamingService.CreateSuggestedBaseName(settings, "x.pdf", may.AddDays(1)));
 
         Assert.Equal("Scan", ScanFileNamingService.SanitizeBaseName(" .. "));
         Assert.Equal("Rechnung", ScanFileNamingService.SanitizeBaseName("Rechnung. "));
         settings.EnableAdvancedScanSaving = false;
         Assert.Equal("Scan 2024-05-31 10-00-00", ScanFileNamingService.CreateSuggestedBaseName(settings, "Scan.png", may));
+    }
+
+    [Fact]
+    public async Task VendorScanInboxReportsAScanAgainWhenItsNameComesBackAfterTheImport()
+    {
+        using var folder = new TempFolder();
+        using var inbox = new VendorScanInboxService();
+        var reported = System.Threading.Channels.Channel.CreateUnbounded<string>();
+        inbox.FileReady += (_, path) => reported.Writer.TryWrite(path);
+        inbox.Watch(folder.Path);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        var scan = folder.File("IMG_0001.pdf", "erster Scan");
+        Assert.Equal(scan, await reported.Reader.ReadAsync(timeout.Token));
+        File.Delete(scan);
+        folder.File("IMG_0001.pdf", "zweiter Scan");
+        Assert.Equal(scan, await reported.Reader.ReadAsync(timeout.Token));
     }
 }

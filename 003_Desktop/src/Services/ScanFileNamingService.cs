@@ -75,8 +75,9 @@ public static partial class ScanFileNamingService
         return ExpandPattern(settings, now, CurrentCounter(settings, now)) + extension;
     }
 
+    // No period key: the counter was typed in the settings (or nothing was scanned yet) and holds.
     private static int CurrentCounter(ScannerIntegrationSettings settings, DateTime now)
-        => settings.FileNameCounterPeriodKey == PeriodKey(settings.CounterResetMode, now)
+        => string.IsNullOrEmpty(settings.FileNameCounterPeriodKey) || settings.FileNameCounterPeriodKey == PeriodKey(settings.CounterResetMode, now)
             ? Math.Max(1, settings.NextFileNameCounter)
             : 1;
 

@@ -32,7 +32,9 @@ public sealed class VendorScanInboxService : IDisposable
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size
                 };
                 watcher.Created += (_, e) => Track(e.FullPath);
-                watcher.Renamed += (_, e) => Track(e.FullPath);
+                // A path that was removed (also by the import) is reported again when a file comes back under it.
+                watcher.Deleted += (_, e) => _seen.TryRemove(e.FullPath, out var _);
+                watcher.Renamed += (_, e) => { _seen.TryRemove(e.OldFullPath, out var _); Track(e.FullPath); };
                 watcher.Error += (_, e) => WatchFailed?.Invoke(this, "Der Scan-Ordner wird nicht mehr überwacht: " + e.GetException().Message);
                 watcher.EnableRaisingEvents = true;
                 _watcher = watcher;

@@ -128,6 +128,7 @@ public sealed partial class MainViewModel
 
     private async Task ImportVendorScansAsync(PendingVendorScan[] scans)
     {
+        if (!EnsureActiveLicense()) return;
         var imported = new List<string>();
         try
         {

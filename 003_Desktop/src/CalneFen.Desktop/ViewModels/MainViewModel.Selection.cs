@@ -167,7 +167,7 @@ public sealed partial class MainViewModel
             : "Tastatursuche: " + prefix;
     }
 
-    private bool EnsureActiveLicense()
+    public bool EnsureActiveLicense()
     {
         if (License.IsActive)
             return true;

@@ -315,6 +315,7 @@ public sealed class ScanPipelineService
             BitmapImage image = new();
             image.BeginInit();
             image.CacheOption = BitmapCacheOption.OnLoad;
+            image.CreateOptions = BitmapCreateOptions.IgnoreImageCache; // a rotated page rewrites its file under the same path
             image.DecodePixelWidth = System.Math.Max(64, decodeWidth);
             image.UriSource = new Uri(path, UriKind.Absolute);
             image.EndInit();

@@ -49,11 +49,13 @@ public partial class SettingsWindow : Window
     private readonly ScanService _scanService;
     private readonly ScanPipelineService _scanPipelineService;
     private readonly UpdateService _updateService;
+    private readonly int _initialFileNameCounter;
 
     public SettingsWindow(AppSettings initialSettings, Action<ThemeSettings> previewTheme, ScannerSoftwareDiscoveryService scannerSoftwareDiscoveryService, ScanService scanService, ScanPipelineService scanPipelineService, UpdateService updateService)
     {
         InitializeComponent();
         ResultSettings = initialSettings.Clone();
+        _initialFileNameCounter = ResultSettings.Scanner.NextFileNameCounter;
         _previewTheme = previewTheme;
         _scannerSoftwareDiscoveryService = scannerSoftwareDiscoveryService;
         _scanService = scanService;
@@ -1044,6 +1046,8 @@ public partial class SettingsWindow : Window
             ? "Scan_{Datum}_{Zaehler:0000}"
             : ResultSettings.Scanner.FileNamePattern.Trim();
         ResultSettings.Scanner.NextFileNameCounter = Math.Clamp(ResultSettings.Scanner.NextFileNameCounter, 1, 999999999);
+        // A counter typed here counts as set for the current period (see ScanFileNamingService.CurrentCounter).
+        if (ResultSettings.Scanner.NextFileNameCounter != _initialFileNameCounter) ResultSettings.Scanner.FileNameCounterPeriodKey = string.Empty;
         ResultSettings.Scanner.SaveLocationMode = ScanSaveLocationModeCombo.SelectedValue is ScanSaveLocationMode saveLocationMode
             ? saveLocationMode
             : ResultSettings.Scanner.SaveLocationMode;

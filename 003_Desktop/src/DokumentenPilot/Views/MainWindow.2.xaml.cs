@@ -317,6 +317,7 @@ public partial class MainWindow : Window
 
     private async void OpenMobileInbox_Click(object sender, RoutedEventArgs e)
     {
+        if (!_viewModel.EnsureActiveLicense()) return;
         var inboxPath = System.IO.Path.Combine(_viewModel.CurrentLibraryPath, "Posteingang", "Handy");
         try { System.IO.Directory.CreateDirectory(inboxPath); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
