@@ -294,12 +294,7 @@ public partial class MainWindow : Window
 
     private void AddressBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        if (sender is not TextBox box)
-        {
-            return;
-        }
-
-        UpdateAddressDisplay(box, ReferenceEquals(box, SecondaryAddressBox) ? _viewModel.SecondaryPane.CurrentFolderPath : _viewModel.CurrentFolderPath);
+        UpdateResponsiveAddressDisplay();
     }
 
     private static string ResolveAddressText(TextBox box)
