@@ -133,6 +133,7 @@ namespace CalneFen.Desktop.Views
             if (e.ChangedButton == MouseButton.Left && Keyboard.Modifiers == ModifierKeys.None &&
                 ReferenceEquals(_pendingDragList, list) && _pendingDragItem is not null && list.SelectedItems.Count > 1)
             {
+                list.UnselectAll();
                 list.SelectedItem = _pendingDragItem;
             }
 
