@@ -61,6 +61,20 @@ public sealed class PdfToolTests
     }
 
     [Fact]
+    public async Task SavedPdfWithOnlyAUserPasswordKeepsItsRestrictionsForThatPassword()
+    {
+        using var folder = new TempFolder();
+        var source = folder.Pdf("a.pdf", "Eins");
+        var output = Path.Combine(folder.Path, "geschützt.pdf");
+
+        await _pdf.ComposePagesAsync([new PdfPageSelection(source, 0, 0)], output, string.Empty, false,
+            new PdfDocumentOptions(UserPassword: "lesen", PermitPrint: false, PermitCopy: false), CancellationToken.None);
+
+        using (PdfReader.Open(output, "lesen", PdfDocumentOpenMode.Import)) { }
+        Assert.Throws<PdfReaderException>(() => PdfReader.Open(output, "lesen", PdfDocumentOpenMode.Modify));
+    }
+
+    [Fact]
     public async Task DirectEditListsAndReplacesThePdfsOwnText()
     {
         using var folder = new TempFolder();

@@ -179,6 +179,7 @@ public partial class App : Application
         {
             try { MessageBox.Show(message, "DokumentenPilot", MessageBoxButton.OK, MessageBoxImage.Error); }
             catch { }
+            Interlocked.Exchange(ref _errorNotificationScheduled, 0);
             if (shutdownAfterwards) Shutdown(-1);
         }), DispatcherPriority.ApplicationIdle);
     }

@@ -204,7 +204,9 @@ public partial class BusinessOfficeWindow : Window
 
     private void NewCustomer_Click(object sender, RoutedEventArgs e)
     {
-        var customer = new CustomerRecord { CustomerNumber = $"K-{_viewModel.Customers.Count + 1:0000}" };
+        var number = _viewModel.Customers.Count + 1;
+        while (_viewModel.Customers.Any(item => item.CustomerNumber == $"K-{number:0000}")) number++;
+        var customer = new CustomerRecord { CustomerNumber = $"K-{number:0000}" };
         _viewModel.Customers.Add(customer);
         _viewModel.SelectedCustomer = customer;
         CustomerList.ScrollIntoView(customer);

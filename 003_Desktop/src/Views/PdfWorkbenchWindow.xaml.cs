@@ -148,7 +148,7 @@ public partial class PdfWorkbenchWindow : Window
             var firstIndex = _viewModel.Pages.Count;
             for (var pageIndex = 0; pageIndex < count; pageIndex++)
             {
-                _viewModel.Pages.Add(new PdfPageEntry { SourcePath = path, OriginalSourcePath = path, SourcePageIndex = pageIndex });
+                _viewModel.Pages.Add(new PdfPageEntry { SourcePath = _editableCopies.GetValueOrDefault(path, path), OriginalSourcePath = path, SourcePageIndex = pageIndex });
             }
 
             RenumberPages();
@@ -1966,13 +1966,13 @@ public partial class PdfWorkbenchWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Delete && _selectedNativeText is not null)
+        if (e.Key == Key.Delete && _selectedNativeText is not null && e.OriginalSource is not TextBox)
         {
             _ = DeleteNativeTextAsync();
             e.Handled = true;
             return;
         }
-        if (e.Key == Key.Delete && _selectedEdit is not null)
+        if (e.Key == Key.Delete && _selectedEdit is not null && e.OriginalSource is not TextBox)
         {
             DeleteSelectedEdit();
             e.Handled = true;
@@ -2072,7 +2072,7 @@ public partial class PdfWorkbenchWindow : Window
             e.Handled = true;
             return;
         }
-        if (_selectedEdit is not null && (Keyboard.Modifiers == ModifierKeys.None || Keyboard.Modifiers == ModifierKeys.Shift))
+        if (_selectedEdit is not null && e.OriginalSource is not TextBox && (Keyboard.Modifiers == ModifierKeys.None || Keyboard.Modifiers == ModifierKeys.Shift))
         {
             var step = Keyboard.Modifiers == ModifierKeys.Shift ? 0.01 : 0.002;
             switch (e.Key)

@@ -135,8 +135,8 @@ public sealed partial class MainViewModel
             var manual = hasManualPath ? installed.FirstOrDefault(item => item.ExecutablePath.Equals(configuredPath, StringComparison.OrdinalIgnoreCase)) : null;
             if (hasManualPath && manual is null)
             {
-                ScannerSoftwareStatus = "Scanner-App: " + ScannerProgramDisplayName(configuredPath) + " (manuell gewählt)";
                 RefreshScannerAvailabilityState();
+                ScannerSoftwareStatus = "Scanner-App: " + ScannerProgramDisplayName(configuredPath) + " (manuell gewählt)";
                 if (showResult) StatusText = ScannerSoftwareStatus;
                 return null;
             }

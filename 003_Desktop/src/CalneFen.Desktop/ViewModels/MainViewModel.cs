@@ -32,6 +32,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         IsBusy = true;
         StatusText = move ? "Elemente werden verschoben …" : "Elemente werden kopiert …";
+        var transferred = 0;
         try
         {
             foreach (string path in valid)
@@ -42,6 +43,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 {
                     continue;
                 }
+
+                transferred++;
 
                 if (Directory.Exists(path))
                 {
@@ -85,7 +88,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 await SecondaryPane.RefreshAsync();
             }
 
-            StatusText = $"{valid.Length:N0} Element(e) {(move ? "verschoben" : "kopiert")}";
+            StatusText = $"{transferred:N0} Element(e) {(move ? "verschoben" : "kopiert")}";
         }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
@@ -95,6 +98,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 move ? "Verschieben nicht vollständig" : "Kopieren nicht vollständig",
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Warning);
+            // What was moved or copied before the error is shown as well.
+            RefreshFolderTreeRoot();
+            await LoadDocumentsAsync();
+            if (_settings.Layout.ShowSecondaryPane && Directory.Exists(SecondaryPane.CurrentFolderPath)) await SecondaryPane.RefreshAsync();
         }
         finally
         {

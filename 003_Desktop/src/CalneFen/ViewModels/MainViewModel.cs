@@ -553,7 +553,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
 
-            if (paths.Any(Directory.Exists))
+            if (targets.Any(Directory.Exists))
                 RefreshFolderTreeRoot();
             if (moveFiles)
             {

@@ -54,8 +54,8 @@ public partial class TrashWindow : Window
         {
             var result = await _trashService.RestoreAsync(item, _libraryRoot, CancellationToken.None);
             HasChanges = true;
-            StatusText.Text = "Wiederhergestellt: " + result;
             await ReloadAsync();
+            StatusText.Text = "Wiederhergestellt: " + result;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {

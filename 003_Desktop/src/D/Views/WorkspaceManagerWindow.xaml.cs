@@ -50,7 +50,7 @@ public partial class WorkspaceManagerWindow : Window
     private void AddPath(string path)
     {
         var fullPath = Path.GetFullPath(path);
-        var existing = _viewModel.Workspaces.FirstOrDefault(item =>
+        var existing = _viewModel.Workspaces.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.Path) &&
             Path.GetFullPath(item.Path).Equals(fullPath, StringComparison.OrdinalIgnoreCase));
         if (existing is not null)
         {

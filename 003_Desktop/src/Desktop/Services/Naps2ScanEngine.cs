@@ -195,6 +195,7 @@ public sealed class Naps2ScanEngine
         NAPS2.Scan.Driver driver,
         CancellationToken cancellationToken)
     {
+        NAPS2.Scan.ScanDevice? nameMatch = null;
         await foreach (var device in controller.GetDevices(driver, cancellationToken))
         {
             if (device.ID.Equals(descriptor.Id, StringComparison.OrdinalIgnoreCase))
@@ -204,11 +205,11 @@ public sealed class Naps2ScanEngine
 
             if (device.Name.Equals(descriptor.Name, StringComparison.CurrentCultureIgnoreCase))
             {
-                return device;
+                nameMatch ??= device;
             }
         }
 
-        return null;
+        return nameMatch;
     }
 
     private static NAPS2.Scan.ScanOptions BuildScanOptions(

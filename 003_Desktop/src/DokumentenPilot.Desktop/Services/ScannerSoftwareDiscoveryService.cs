@@ -135,7 +135,7 @@ public sealed class ScannerSoftwareDiscoveryService
                 foreach (var keyName in uninstallRoot.GetSubKeyNames())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    using var key = uninstallRoot.OpenSubKey(keyName);
+                    using var key = OpenSubKeyOrNull(uninstallRoot, keyName);
                     if (key is null)
                         continue;
 
@@ -569,6 +569,19 @@ public sealed class ScannerSoftwareDiscoveryService
         }
         catch (InvalidComObjectException)
         {
+        }
+    }
+
+    // An entry without read rights is skipped; the rest of the list is still read.
+    private static RegistryKey? OpenSubKeyOrNull(RegistryKey parent, string name)
+    {
+        try
+        {
+            return parent.OpenSubKey(name);
+        }
+        catch (Exception exception) when (exception is UnauthorizedAccessException or IOException or System.Security.SecurityException)
+        {
+            return null;
         }
     }
 

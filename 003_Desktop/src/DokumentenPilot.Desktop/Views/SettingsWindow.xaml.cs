@@ -253,6 +253,7 @@ public partial class SettingsWindow : Window
         Loaded += async (_, _) =>
         {
             await DetectInternalScannerDevicesAsync();
+            if (_scannerDiscoveryCancellation.IsCancellationRequested) return; // closed during the device probe
             await DetectScannerProgramsAsync(selectBestWhenMissing: true);
         };
         Closed += (_, _) =>

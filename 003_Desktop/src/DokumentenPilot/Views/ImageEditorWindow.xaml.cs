@@ -332,10 +332,16 @@ public partial class ImageEditorWindow : Window
                 _ => new PngBitmapEncoder()
             };
             encoder.Frames.Add(BitmapFrame.Create(_bitmap));
-            using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                encoder.Save(stream);
-            File.Copy(temp, path, overwrite: true);
-            File.Delete(temp);
+            try
+            {
+                using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+                    encoder.Save(stream);
+                File.Move(temp, path, overwrite: true);
+            }
+            finally
+            {
+                if (File.Exists(temp)) File.Delete(temp);
+            }
             HasSavedFile = true;
             SavedPath = path;
             StatusText.Text = "Gespeichert: " + path;

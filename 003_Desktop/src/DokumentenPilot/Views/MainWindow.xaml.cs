@@ -227,7 +227,9 @@ public partial class MainWindow : Window
         }
 
         _activeVirtualSurface.Name = name.Trim();
+        _virtualWorkspaceInitializing = true; // the combo's reset must not leave the open virtual folder
         RefreshVirtualSurfaceCombo();
+        _virtualWorkspaceInitializing = false;
         RefreshVirtualItems();
         SaveVirtualWorkspace();
     }

@@ -626,12 +626,8 @@ namespace CalneFen.Desktop.Views
                 return;
             }
 
+            // The dragged column takes the place of the column it is dropped on.
             order.RemoveAt(sourceIndex);
-            if (sourceIndex < targetIndex)
-            {
-                targetIndex--;
-            }
-
             order.Insert(targetIndex, source);
             _settings.Layout.DetailsColumnOrder = order;
             _settingsService.Save(_settings);

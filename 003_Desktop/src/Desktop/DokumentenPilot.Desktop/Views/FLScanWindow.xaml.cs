@@ -950,6 +950,9 @@ public partial class FLScanWindow : Window
             RefreshPageList(selectLast: false);
             PagesList.SelectedItem = _pages.FirstOrDefault(page => page.Path.Equals(item.Path, StringComparison.OrdinalIgnoreCase));
         }
+        catch (OperationCanceledException)
+        {
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             MessageBox.Show(ex.Message, "FL Scan", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -330,6 +330,8 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
                 : RootPath;
 
         await NavigateAsync(target, updateHistory: false, startupFast);
+        if (!PathsEqual(CurrentFolderPath, target)) // the saved folder (not checked in fast mode) is gone
+            await NavigateAsync(RootPath, updateHistory: false, startupFast);
     }
 
     public Task NavigateToAddressAsync(string path) => NavigateAsync(path, updateHistory: true, startupFast: false);

@@ -710,8 +710,9 @@ public sealed class PdfService
         }
 
         document.SecuritySettings.UserPassword = options.UserPassword ?? string.Empty;
+        // Without an owner password of its own, a random one: the user password then opens the file with its restrictions only.
         document.SecuritySettings.OwnerPassword = string.IsNullOrWhiteSpace(options.OwnerPassword)
-            ? options.UserPassword ?? string.Empty
+            ? Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16))
             : options.OwnerPassword!;
         document.SecurityHandler.SetEncryptionToV4UsingAES(true);
         document.SecuritySettings.PermitPrint = options.PermitPrint;

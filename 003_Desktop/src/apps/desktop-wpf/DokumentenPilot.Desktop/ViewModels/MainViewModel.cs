@@ -634,8 +634,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // If the requested folder is unavailable, fall back to the standard
         // scan folder and keep importing.
-        var fallback = ResolveStandardScanFolder();
-        var target = string.IsNullOrWhiteSpace(directory) ? fallback : Path.GetFullPath(directory);
+        var target = string.IsNullOrWhiteSpace(directory) ? ResolveStandardScanFolder() : Path.GetFullPath(directory);
         try
         {
             Directory.CreateDirectory(target);
@@ -643,6 +642,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
+            var fallback = ResolveStandardScanFolder();
             Directory.CreateDirectory(fallback);
             return fallback;
         }
