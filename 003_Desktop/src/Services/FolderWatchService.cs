@@ -50,6 +50,7 @@ public sealed class FolderWatchService : IDisposable
             watcher.Deleted += OnChanged;
             watcher.Renamed += OnChanged;
             watcher.Error += (_, _) => Touch();
+            watcher.EnableRaisingEvents = true; // can block on a slow share too: not while holding the lock
             lock (_sync)
             {
                 if (generation != _generation)
@@ -59,7 +60,6 @@ public sealed class FolderWatchService : IDisposable
                 }
 
                 _watcher = watcher;
-                watcher.EnableRaisingEvents = true;
             }
         });
     }

@@ -112,7 +112,7 @@ internal sealed class LocalTransferServer : IAsyncDisposable
             try
             {
                 var stream = client.GetStream();
-                var request = await ReadRequestAsync(stream).ConfigureAwait(false);
+                var request = await ReadRequestAsync(stream, _stop.Token).ConfigureAwait(false);
                 TransferResponse response;
                 var prefix = "/" + Token + "/";
                 if (request is null)
@@ -131,14 +131,14 @@ internal sealed class LocalTransferServer : IAsyncDisposable
                 await WriteResponseAsync(stream, response).ConfigureAwait(false);
                 response.Sent?.Invoke();
             }
-            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
+            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
             {
                 // The phone closed the connection or the session ended.
             }
         }
     }
 
-    private static async Task<TransferRequest?> ReadRequestAsync(NetworkStream stream)
+    private static async Task<TransferRequest?> ReadRequestAsync(NetworkStream stream, CancellationToken cancellationToken)
     {
         var buffer = new byte[MaximumHeaderBytes];
         var length = 0;
@@ -146,7 +146,7 @@ internal sealed class LocalTransferServer : IAsyncDisposable
         while ((headerEnd = IndexOfHeaderEnd(buffer, length)) < 0)
         {
             if (length == buffer.Length) return null;
-            var read = await stream.ReadAsync(buffer.AsMemory(length)).ConfigureAwait(false);
+            var read = await stream.ReadAsync(buffer.AsMemory(length), cancellationToken).ConfigureAwait(false);
             if (read == 0) return null;
             length += read;
         }

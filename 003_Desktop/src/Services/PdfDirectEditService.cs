@@ -597,14 +597,19 @@ public sealed class PdfDirectEditService
 
                 SaveDocument(document, tempPath);
             }
+            catch
+            {
+                File.Delete(tempPath); // a failed save leaves no temporary copy behind
+                throw;
+            }
             finally
             {
                 PdfiumNative.FPDF_CloseDocument(document);
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
             try
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 File.Move(tempPath, fullPath, overwrite: true);
             }
             finally

@@ -71,7 +71,8 @@ public sealed class VendorScanInboxService : IDisposable
             return;
         }
 
-        var token = _cancellation.Token;
+        CancellationToken token;
+        lock (_sync) token = _cancellation.Token; // Watch and Stop replace the source under the lock
         _ = Task.Run(async () =>
         {
             try

@@ -190,7 +190,8 @@ public partial class BusinessOfficeWindow : Window
             HasSavedFile = true;
             SavedPath = dialog.FileName;
             StatusText.Text = "PDF gespeichert: " + dialog.FileName;
-            Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true }); }
+            catch (System.ComponentModel.Win32Exception) { } // saved; only no program opens PDFs
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -958,7 +958,6 @@ public partial class PdfWorkbenchWindow : Window
                 }
                 else
                 {
-                    PushOverlayHistory(_viewModel.SelectedPage);
                     _selectionDragStart = start;
                     _selectionDragOriginal = _selectedEdit;
                     EditCanvas.CaptureMouse();
@@ -1029,9 +1028,13 @@ public partial class PdfWorkbenchWindow : Window
             var moved = _selectionDragOriginal with
             {
                 X = Math.Clamp(_selectionDragOriginal.X + deltaX, 0, Math.Max(0, 1 - _selectionDragOriginal.Width)),
-                Y = Math.Clamp(_selectionDragOriginal.Y + deltaY, 0, Math.Max(0, 1 - _selectionDragOriginal.Height))
+                Y = Math.Clamp(_selectionDragOriginal.Y + deltaY, 0, Math.Max(0, 1 - _selectionDragOriginal.Height)),
+                Points = _selectionDragOriginal.Points?.Select(point => new PdfEditPoint(point.X + deltaX, point.Y + deltaY)).ToArray()
             };
-            ReplaceSelectedEdit(moved, captureHistory: false);
+            // The first real move records the undo step; a plain click only selects.
+            var firstMove = ReferenceEquals(_selectedEdit, _selectionDragOriginal);
+            if (firstMove && deltaX == 0 && deltaY == 0) return;
+            ReplaceSelectedEdit(moved, captureHistory: firstMove);
             return;
         }
 
@@ -1261,7 +1264,8 @@ public partial class PdfWorkbenchWindow : Window
         ReplaceSelectedEdit(_selectedEdit with
         {
             X = Math.Clamp(_selectedEdit.X + dx, 0, Math.Max(0, 1 - _selectedEdit.Width)),
-            Y = Math.Clamp(_selectedEdit.Y + dy, 0, Math.Max(0, 1 - _selectedEdit.Height))
+            Y = Math.Clamp(_selectedEdit.Y + dy, 0, Math.Max(0, 1 - _selectedEdit.Height)),
+            Points = _selectedEdit.Points?.Select(point => new PdfEditPoint(point.X + dx, point.Y + dy)).ToArray()
         });
     }
 

@@ -119,7 +119,7 @@ public sealed partial class MainViewModel
                     CancellationToken.None,
                     TaskContinuationOptions.ExecuteSynchronously,
                     TaskScheduler.Default);
-                ScannerSoftwareStatus = _wiaScannerAvailable
+                ScannerSoftwareStatus = _wiaScannerAvailable || _twainScannerAvailable
                     ? "Scanner-Software-Suche beendet · interner WIA/TWAIN-Scanner ist verfügbar"
                     : _cameraAvailable
                         ? "Scanner-Software-Suche beendet · kein Scanner erkannt · Kamera/Handy verwenden"
@@ -220,8 +220,9 @@ public sealed partial class MainViewModel
 
     private static string QuoteArgument(string value)
     {
+        // Trailing backslashes are doubled, so that they do not escape the closing quote.
         return string.IsNullOrWhiteSpace(value)
             ? "\"\""
-            : "\"" + value.Replace("\"", "\\\"") + "\"";
+            : "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"";
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class MainViewModel
             {
                 UseShellExecute = true,
                 WorkingDirectory = File.Exists(program) ? Path.GetDirectoryName(program) ?? string.Empty : string.Empty
-            });
+            })?.Dispose();
             ConfigureVendorScanMonitoring();
             StatusText = "Scanner-App gestartet: " + ScannerProgramDisplayName(program);
         }

@@ -390,12 +390,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var cachedCountTask = _indexService.CountDocumentsAsync(root, cancellationToken);
             IReadOnlyList<DocumentItem> cached = await _indexService
                 .LoadCachedDocumentsAsync(root, displayLimit, cancellationToken);
-            _indexedDocumentCount = await cachedCountTask;
-            OnPropertyChanged(nameof(DocumentCountText));
+            long cachedCount = await cachedCountTask;
             if (generation != _loadGeneration || cancellationToken.IsCancellationRequested)
             {
                 return;
             }
+
+            _indexedDocumentCount = cachedCount;
+            OnPropertyChanged(nameof(DocumentCountText));
 
             // Any object already shown in this root can be reused immediately.
             _globalDocuments = cached;

@@ -202,7 +202,7 @@ public sealed class ScannerSoftwareDiscoveryService
             foreach (var keyName in appPaths.GetSubKeyNames())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using var key = appPaths.OpenSubKey(keyName);
+                using var key = OpenSubKeyOrNull(appPaths, keyName);
                 var executable = ParseExecutablePath(key?.GetValue(null)?.ToString());
                 if (!File.Exists(executable) || !IsLaunchableExecutable(executable))
                     continue;
@@ -365,6 +365,10 @@ public sealed class ScannerSoftwareDiscoveryService
                         "Windows-/Store-App",
                         DescribeMatch(name, appUserModelId),
                         score + 10));
+                }
+                catch (Exception exception) when (exception is COMException or TargetInvocationException or InvalidCastException)
+                {
+                    // One unreadable app does not end the search.
                 }
                 finally
                 {

@@ -329,6 +329,7 @@ public partial class ImageEditorWindow : Window
                 ".jpg" or ".jpeg" => new JpegBitmapEncoder { QualityLevel = 92 },
                 ".tif" or ".tiff" => new TiffBitmapEncoder(),
                 ".bmp" => new BmpBitmapEncoder(),
+                ".gif" => new GifBitmapEncoder(),
                 _ => new PngBitmapEncoder()
             };
             encoder.Frames.Add(BitmapFrame.Create(_bitmap));

@@ -701,6 +701,11 @@ public partial class FLScanWindow : Window
             return;
         }
 
+        if (_session is not null)
+        {
+            _pipeline.CancelSession(_session); // a session without pages (all deleted) gives way to the new scan
+        }
+
         _discoveryCts?.Cancel();
         SetBusy(true, _camera ? "Kamera wird geöffnet …" : "Scanner wird geöffnet …");
         SetScannerLiveState(ScannerLiveState.Scanning, "SCANNT", _camera ? "Kamera liefert Bilddaten direkt an FL Scan" : "Bilddaten laufen direkt in die FL-Scan-Vorschau");

@@ -435,7 +435,8 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            IsBusy = false;
+            if (!cancellationToken.IsCancellationRequested) // a newer load that replaced this one is still running
+                IsBusy = false;
         }
     }
 
@@ -482,7 +483,7 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
             return;
 
         var previous = _backFolders.Pop();
-        if (!string.IsNullOrWhiteSpace(CurrentFolderPath))
+        if (!string.IsNullOrWhiteSpace(CurrentFolderPath) && Directory.Exists(previous))
             _forwardFolders.Push(CurrentFolderPath);
 
         await NavigateAsync(previous, updateHistory: false);
@@ -494,7 +495,7 @@ public sealed class FilePaneViewModel : ObservableObject, IDisposable
             return;
 
         var next = _forwardFolders.Pop();
-        if (!string.IsNullOrWhiteSpace(CurrentFolderPath))
+        if (!string.IsNullOrWhiteSpace(CurrentFolderPath) && Directory.Exists(next))
             _backFolders.Push(CurrentFolderPath);
 
         await NavigateAsync(next, updateHistory: false);
