@@ -165,6 +165,12 @@ internal static class TwainBridge
 
             if (transferError is not null)
             {
+                // The scan failed: pages already written are removed, so nothing is left unreported and a retry can use the same path.
+                lock (outputSync)
+                {
+                    foreach (var file in outputFiles) try { File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                }
+
                 return new TwainScanResult(false, false, null, transferError.Message, ArchitectureName());
             }
 
