@@ -333,11 +333,6 @@ public sealed class PdfDirectEditService
 
                 SaveDocument(document, tempPath);
             }
-            catch
-            {
-                File.Delete(tempPath); // a failed save leaves no temporary copy behind
-                throw;
-            }
             finally
             {
                 PdfiumNative.FPDF_CloseDocument(document);
@@ -597,11 +592,6 @@ public sealed class PdfDirectEditService
 
                 SaveDocument(document, tempPath);
             }
-            catch
-            {
-                File.Delete(tempPath); // a failed save leaves no temporary copy behind
-                throw;
-            }
             finally
             {
                 PdfiumNative.FPDF_CloseDocument(document);
@@ -785,6 +775,12 @@ public sealed class PdfDirectEditService
             }
 
             stream.Flush(flushToDisk: true);
+        }
+        catch
+        {
+            stream.Dispose();
+            File.Delete(targetPath); // a failed save leaves no partial copy behind
+            throw;
         }
         finally
         {

@@ -73,6 +73,27 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
 
+            await RefreshAfterTransferAsync();
+            StatusText = $"{transferred:N0} Element(e) {(move ? "verschoben" : "kopiert")}";
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
+        {
+            System.Windows.MessageBox.Show(
+                exception.Message,
+                move ? "Verschieben nicht vollständig" : "Kopieren nicht vollständig",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
+            // What was moved or copied before the error is shown as well.
+            await RefreshAfterTransferAsync();
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+
+        async Task RefreshAfterTransferAsync()
+        {
             RefreshFolderTreeRoot();
             if (_viewMode == DocumentViewMode.Folder && Directory.Exists(CurrentFolderPath))
             {
@@ -87,25 +108,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 await SecondaryPane.RefreshAsync();
             }
-
-            StatusText = $"{transferred:N0} Element(e) {(move ? "verschoben" : "kopiert")}";
-        }
-        catch (Exception exception) when (
-            exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
-        {
-            System.Windows.MessageBox.Show(
-                exception.Message,
-                move ? "Verschieben nicht vollständig" : "Kopieren nicht vollständig",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Warning);
-            // What was moved or copied before the error is shown as well.
-            RefreshFolderTreeRoot();
-            await LoadDocumentsAsync();
-            if (_settings.Layout.ShowSecondaryPane && Directory.Exists(SecondaryPane.CurrentFolderPath)) await SecondaryPane.RefreshAsync();
-        }
-        finally
-        {
-            IsBusy = false;
         }
     }
 

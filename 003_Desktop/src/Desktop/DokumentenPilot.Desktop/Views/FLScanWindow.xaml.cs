@@ -958,7 +958,7 @@ public partial class FLScanWindow : Window
         catch (OperationCanceledException)
         {
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "FL Scan", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
