@@ -17,6 +17,7 @@ public sealed class UpdateService
     private readonly AppSettings _settings;
     private readonly SettingsService _settingsService;
     private readonly UpdateClient _client;
+    private readonly object _stateGate = new();
     private UpdateCheckResult? _pending;
     private string? _downloadedFile;
 
@@ -78,17 +79,17 @@ public sealed class UpdateService
         SetState(Current with { Status = AppUpdateStatus.Downloading, Title = $"DokumentenPilot {update.LatestVersion} wird geladen", Detail = "0 %", Progress = 0 });
         var progress = new Progress<double>(value =>
         {
-            if (Current.Status == AppUpdateStatus.Downloading) SetState(Current with { Detail = $"{value:P0}", Progress = value });
+            lock (_stateGate) if (Current.Status == AppUpdateStatus.Downloading) SetState(Current with { Detail = $"{value:P0}", Progress = value });
         });
         var result = await _client.DownloadAsync(update, _paths.UpdateDirectory, progress, CancellationToken.None).ConfigureAwait(false);
         if (!result.Success)
         {
-            SetState(Current with { Status = AppUpdateStatus.Error, Title = "Update nicht geladen", Detail = result.Message });
+            lock (_stateGate) SetState(Current with { Status = AppUpdateStatus.Error, Title = "Update nicht geladen", Detail = result.Message });
             return;
         }
 
         _downloadedFile = result.FilePath;
-        SetState(Current with { Status = AppUpdateStatus.ReadyToInstall, Title = $"DokumentenPilot {update.LatestVersion} ist bereit", Detail = result.Message, Progress = 1 });
+        lock (_stateGate) SetState(Current with { Status = AppUpdateStatus.ReadyToInstall, Title = $"DokumentenPilot {update.LatestVersion} ist bereit", Detail = result.Message, Progress = 1 });
     }
 
     public bool TryStartInstallation(out string error)
