@@ -129,14 +129,14 @@ internal static class Program
 
             dynamic wia = manager;
             deviceInfos = wia.DeviceInfos;
-            dynamic comGroups = deviceInfos;
-            var count = Convert.ToInt32(comGroups.Count);
+            dynamic devices = deviceInfos;
+            var count = Convert.ToInt32(devices.Count);
             for (var index = 1; index <= count; index += 1)
             {
                 object? entry = null;
                 try
                 {
-                    entry = comGroups[index];
+                    entry = devices[index];
                     dynamic current = entry;
                     var deviceType = Convert.ToInt32(current.Type);
                     scannerAvailable |= deviceType == ScannerDeviceType;
