@@ -190,7 +190,7 @@ internal static class TwainBridge
                 return new TwainScanResult(false, true, null, "Der TWAIN-Scan wurde beendet, ohne eine Seite zu übertragen.", ArchitectureName(), Array.Empty<string>());
             }
 
-            var result = transferCancelled
+            var detail = transferCancelled
                 ? $"TWAIN-Scan nach {files.Length} Seite(n) beendet; bereits übertragene Seiten wurden erhalten."
                 : $"TWAIN-Scan über '{selectedSource.Name}' abgeschlossen: {files.Length} Seite(n).";
 
@@ -198,7 +198,7 @@ internal static class TwainBridge
                 true,
                 false,
                 files[0],
-                result,
+                detail,
                 ArchitectureName(),
                 files);
         }

@@ -37,20 +37,12 @@ internal static class Program
             var format = ReadArgument(args, "--format") ?? "jpeg";
             var sourceName = ReadArgument(args, "--source");
             var showUi = !args.Any(value => value.Equals("--no-ui", StringComparison.OrdinalIgnoreCase));
-            var dpi = 300;
-            var colorMode = "Color";
-            var sourceKind = "Auto";
-            var duplex = false;
 
             var result = TwainBridge.Acquire(
                 Path.GetFullPath(outputPath),
                 format,
                 sourceName,
-                showUi,
-                dpi,
-                colorMode,
-                sourceKind: sourceKind,
-                duplex: duplex);
+                showUi);
 
             WriteResult(resultFile, result);
             return result.Success || result.Cancelled ? 0 : 1;
