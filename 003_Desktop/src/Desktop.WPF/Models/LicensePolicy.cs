@@ -1,1 +1,0 @@
-namespace CalneFen.Desktop.Models;
