@@ -477,7 +477,7 @@ public sealed class PdfService
                     var highlightColor = ParseColor(edit.Color, XColor.FromArgb(92, 255, 214, 0));
                     if (highlightColor.A >= 1)
                     {
-                        highlightColor = XColor.FromArgb(92, (int)highlightColor.R, (int)highlightColor.G, (int)highlightColor.B);
+                        highlightColor = XColor.FromArgb(92, highlightColor.R, highlightColor.G, highlightColor.B);
                     }
                     graphics.DrawRectangle(new XSolidBrush(highlightColor), x, y, width, height);
                     break;
